@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Text;
 using Xunit;
 
 namespace ThermalHelper.Tests
@@ -11,6 +14,9 @@ namespace ThermalHelper.Tests
     {
         const string SERVICE_PATH = @"C:\Program Files (x86)\Intel\Intel(R) Extreme Tuning Utility\Drivers\XtuService.exe";
         const string SERVICE_PATH2 = @"C:\Program Files (x86)\Intel\Intel(R) Extreme Tuning Utility\XtuService.exe";
+        const string SDK_PH_SRC_65 = @"C:\Program Files\BRIVERIA\Aac_NBDT\6_5\ProfileHelperModel.dll";
+        const string SDK_PH_SRC_64 = @"C:\Program Files\BRIVERIA\Aac_NBDT\6_4\ProfileHelperModel.dll";
+        const string SDK_PH_DST = @"C:\Program Files (x86)\LightingService\ProfileHelperModel.dll";
 
         private readonly string m_OldDir = Directory.GetCurrentDirectory();
         private readonly string m_ScratchDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -25,6 +31,24 @@ namespace ThermalHelper.Tests
         {
             Directory.SetCurrentDirectory(m_OldDir);
             Directory.Delete(m_ScratchDir, true);
+        }
+
+        // Writes a PE file whose file and product versions are the given version, as FileVersionInfo reads them.
+        private static void WriteVersionedFile(string path, string version)
+        {
+            string name = "Versioned" + Guid.NewGuid().ToString("N");
+            AssemblyBuilder builder = AppDomain.CurrentDomain.DefineDynamicAssembly(
+                new AssemblyName(name) { Version = new Version(version) }, AssemblyBuilderAccess.Save, Directory.GetCurrentDirectory());
+            builder.DefineDynamicModule(name, name + ".dll");
+            builder.DefineVersionInfoResource("ThermalHelper tests", version, "", "", "");
+            builder.Save(name + ".dll");
+            File.Copy(name + ".dll", path, true);
+            File.Delete(name + ".dll");
+        }
+
+        private static void AssertSameFile(string expected, string actual)
+        {
+            Assert.Equal(File.ReadAllBytes(expected), File.ReadAllBytes(actual));
         }
 
         [Fact]
@@ -49,6 +73,59 @@ namespace ThermalHelper.Tests
             Assert.True(helper.DoInit());
             Assert.True(helper.IsInit());
             Assert.Equal(0, helper.GetTemperatureData());
+        }
+
+        [Fact]
+        public void DoInitCopiesTheProfileHelperOfXtuServicesVersion()
+        {
+            WriteVersionedFile(SDK_PH_SRC_65, "6.5.0.0");
+            WriteVersionedFile(SDK_PH_SRC_64, "6.4.0.0");
+
+            WriteVersionedFile(SERVICE_PATH, "6.5.1.0");
+            IThermalHelper helper = new ThermalHelper();
+            Assert.True(helper.CheckIsSuppurt());
+            Assert.True(helper.DoInit());
+            Assert.True(helper.IsInit());
+            AssertSameFile(SDK_PH_SRC_65, SDK_PH_DST);
+
+            File.Delete(SDK_PH_DST);
+            WriteVersionedFile(SERVICE_PATH, "6.4.1.0");
+            helper = new ThermalHelper();
+            helper.CheckIsSuppurt();
+            helper.DoInit();
+            AssertSameFile(SDK_PH_SRC_64, SDK_PH_DST);
+        }
+
+        [Fact]
+        public void DoInitReplacesTheLightingServiceCopyOnlyWhenItsVersionDiffers()
+        {
+            WriteVersionedFile(SDK_PH_SRC_65, "6.5.0.0");
+            WriteVersionedFile(SERVICE_PATH, "6.5.1.0");
+            WriteVersionedFile(SDK_PH_DST, "6.5.9.0");
+            byte[] sameVersionCopy = File.ReadAllBytes(SDK_PH_DST);
+            IThermalHelper helper = new ThermalHelper();
+            helper.CheckIsSuppurt();
+            helper.DoInit();
+            Assert.Equal(sameVersionCopy, File.ReadAllBytes(SDK_PH_DST));
+
+            WriteVersionedFile(SDK_PH_DST, "6.4.0.0");
+            helper = new ThermalHelper();
+            helper.CheckIsSuppurt();
+            helper.DoInit();
+            AssertSameFile(SDK_PH_SRC_65, SDK_PH_DST);
+        }
+
+        [Fact]
+        public void GetProfileReadsAValueOrGivesTheDefault()
+        {
+            File.WriteAllText("Plugin_Status.ini", "[Other]\nAuraPlugIn_Version=1.0.0.0\n[ARMOURY CRATE STATUS]\n  auraplugin_version =  2.4.0.0  \n");
+            ThermalHelper helper = new ThermalHelper();
+            StringBuilder value = new StringBuilder(255);
+            helper.GetProfile("armoury crate status", "AuraPlugIn_Version", "0", value, 255, "Plugin_Status.ini");
+            Assert.Equal("2.4.0.0", value.ToString());
+
+            helper.GetProfile("ARMOURY CRATE STATUS", "Missing", "0", value, 255, "Plugin_Status.ini");
+            Assert.Equal("0", value.ToString());
         }
     }
 }
