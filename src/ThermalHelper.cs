@@ -133,7 +133,7 @@ namespace ThermalHelper
 
                 StringBuilder time = new StringBuilder(255);
                 GetProfile("ARMOURY CRATE STATUS", "AuraPlugIn_Version", "0", time, 255, @"C:\ProgramData\BRIVERIA\RogAura30\Plugin_Status.ini");
-                if (time.ToString().CompareTo("2.4.0.0") >= 0)
+                if (Version.TryParse(time.ToString(), out Version auraVersion) && auraVersion >= new Version("2.4.0.0"))
                     m_TemperatureRegistrySupport = true;
 
             }
@@ -314,7 +314,7 @@ namespace ThermalHelper
             RegistryKey key = RegLocal.CreateSubKey("SOFTWARE\\BRIVERIA\\");
 
             key.CreateSubKey("ROGLiveServicePackage");
-            return key.OpenSubKey("ROGLiveServicePackage", true).GetValue("TemperatureMode").ToString();
+            return key.OpenSubKey("ROGLiveServicePackage", true).GetValue("TemperatureMode", "0").ToString();
             
 
         }

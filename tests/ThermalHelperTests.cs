@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Text;
+using Microsoft.Win32;
 using Xunit;
 
 namespace ThermalHelper.Tests
@@ -17,6 +18,7 @@ namespace ThermalHelper.Tests
         const string SDK_PH_SRC_65 = @"C:\Program Files\BRIVERIA\Aac_NBDT\6_5\ProfileHelperModel.dll";
         const string SDK_PH_SRC_64 = @"C:\Program Files\BRIVERIA\Aac_NBDT\6_4\ProfileHelperModel.dll";
         const string SDK_PH_DST = @"C:\Program Files (x86)\LightingService\ProfileHelperModel.dll";
+        const string PLUGIN_STATUS = @"C:\ProgramData\BRIVERIA\RogAura30\Plugin_Status.ini";
 
         private readonly string m_OldDir = Directory.GetCurrentDirectory();
         private readonly string m_ScratchDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -73,6 +75,23 @@ namespace ThermalHelper.Tests
             Assert.True(helper.DoInit());
             Assert.True(helper.IsInit());
             Assert.Equal(0, helper.GetTemperatureData());
+        }
+
+        [Fact]
+        public void GetTemperatureDataFollowsAnUnsetTemperatureModeAsOff()
+        {
+            WriteVersionedFile(SERVICE_PATH, "6.5.1.0");
+            File.WriteAllText(PLUGIN_STATUS, "[ARMOURY CRATE STATUS]\nAuraPlugIn_Version=2.10.0.0\n");
+            RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA\ROGLiveServicePackage");
+            key.DeleteValue("TemperatureMode", false);
+            ThermalHelper helper = new ThermalHelper();
+            helper.CheckIsSuppurt();
+            helper.DoInit();
+            // Stands for the XTU3SERVICE start, which runs only on Windows; the monitor is never loaded,
+            // so only the TemperatureMode switch of a plug-in of 2.4 or later keeps the call from failing.
+            typeof(ThermalHelper).GetField("m_XtuServiceReady", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(helper, true);
+            Assert.Equal(0, helper.GetTemperatureData());
+            Assert.True(helper.IsInit());
         }
 
         [Fact]
