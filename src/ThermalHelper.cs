@@ -131,9 +131,9 @@ namespace ThermalHelper
                 }
 
 
-                StringBuilder time = new StringBuilder(255);
-                GetProfile("ARMOURY CRATE STATUS", "AuraPlugIn_Version", "0", time, 255, @"C:\ProgramData\BRIVERIA\RogAura30\Plugin_Status.ini");
-                if (Version.TryParse(time.ToString(), out Version auraVersion) && auraVersion >= new Version("2.4.0.0"))
+                StringBuilder auraVersionText = new StringBuilder(255);
+                GetProfile("ARMOURY CRATE STATUS", "AuraPlugIn_Version", "0", auraVersionText, 255, @"C:\ProgramData\BRIVERIA\RogAura30\Plugin_Status.ini");
+                if (Version.TryParse(auraVersionText.ToString(), out Version auraVersion) && auraVersion >= new Version("2.4.0.0"))
                     m_TemperatureRegistrySupport = true;
 
             }
@@ -234,12 +234,12 @@ namespace ThermalHelper
             }
             else
             {
-                ServiceController szXTUService = this.FindServiceControl(XTUSERVICE);
-                if( szXTUService != null)
+                ServiceController XTUService = this.FindServiceControl(XTUSERVICE);
+                if( XTUService != null)
                 {
                     try
                     {
-                        this.StartUpXTUService(szXTUService);
+                        this.StartUpXTUService(XTUService);
                     }
                     catch (Exception)
                     {
