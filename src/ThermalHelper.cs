@@ -151,7 +151,7 @@ namespace ThermalHelper
             else
             {
                 m_XtuServicePath = (CommonFunc.IsFileExist(SERVICE_PATH2)) ? SERVICE_PATH2 : "";
-                m_FoundXtuSDK = (m_XtuServicePath.Length > 0) ? true : false;
+                m_FoundXtuSDK = m_XtuServicePath.Length > 0;
             }
             return m_FoundXtuSDK;
         }
